@@ -15,6 +15,7 @@ using Nuke.Common.Git;
 using Nuke.Common.IO;
 using Nuke.Common.Tooling;
 using Octokit;
+using Serilog;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,6 +24,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using static Nuke.Common.ControlFlow;
+using static Nuke.Common.Assert;
 
 internal class Build : NukeBuild
 {
@@ -81,7 +83,7 @@ internal class Build : NukeBuild
             changelogBuilder
                 .Build(nextVersion, commitsFound, saveChangelogInPath);
 
-            Logger.Success("Updated changelog");
+            Log.Information("Updated changelog");
 
             EnqueueFileToBePushed(resultBagRepository, saveChangelogInPath);
         });
@@ -95,13 +97,13 @@ internal class Build : NukeBuild
     Target PrintPipelineInfo => _ => _
         .Executes(() =>
         {
-            Logger.Success("GitRepo");
+            Log.Information("GitRepo");
             Logger.Info($"{JsonSerializer.Serialize(GitRepository, SerializerContants.SERIALIZER_OPTIONS)}");
 
-            Logger.Success("GitHubAction");
+            Log.Information("GitHubAction");
             Logger.Info($"{JsonSerializer.Serialize(GitHubActions, SerializerContants.SERIALIZER_OPTIONS)}");
 
-            Logger.Success("Environment Variables:");
+            Log.Information("Environment Variables:");
             EnvironmentInfo.Variables.ToList().ForEach(x => Logger.Info($"{x.Key} : {x.Value}"));
         });
 
@@ -115,12 +117,12 @@ internal class Build : NukeBuild
             ServiceProvider serviceProvider = SetupServices();
             IResultBagRepository resultBagRepository = serviceProvider.GetRequiredService<IResultBagRepository>();
 
-            NotNull(GitHubActions, "This Target can't be executed locally");
+            GitHubActions.NotNull("This Target can't be executed locally");
 
-            string username = GitHubActions.GitHubRepositoryOwner;
+            string username = GitHubActions.RepositoryOwner;
             // GitHubRepository has the form "owner/name"; removing the "owner/" prefix leaves the
             // name the API calls expect, e.g. "octo/tool" becomes "tool".
-            string projectName = GitHubActions.GitHubRepository.Replace(username + "/", string.Empty);
+            string projectName = GitHubActions.Repository.Replace(username + "/", string.Empty);
             GitHubClient gitHubClient = GetGHClient(GitHubActions);
             Assert(int.TryParse(PullRequestNumber, out int prNumber), $"Pull Request Number is invalid. Value Provide from the env vars is {PullRequestNumber}");
             // Only commit messages are kept; they are later parsed as conventional commits.
@@ -155,10 +157,10 @@ internal class Build : NukeBuild
 
             string nextVersion = GetNextVersion(resultBagRepository);
 
-            NotNull(GitHubActions, "This Target can't be executed locally");
+            GitHubActions.NotNull("This Target can't be executed locally");
 
-            string username = GitHubActions.GitHubRepositoryOwner;
-            string projectName = GitHubActions.GitHubRepository.Replace(username + "/", string.Empty);
+            string username = GitHubActions.RepositoryOwner;
+            string projectName = GitHubActions.Repository.Replace(username + "/", string.Empty);
             GitHubClient gitHubClient = GetGHClient(GitHubActions);
 
 
@@ -175,7 +177,7 @@ internal class Build : NukeBuild
             };
             IReleasesClient releaseOperatorClient = gitHubClient.Repository.Release;
             Release releaseCreated = await releaseOperatorClient.Create(username, projectName, newRelease);
-            Logger.Success($"Release {nextVersion} created!");
+            Log.Information($"Release {nextVersion} created!");
 
             // Asset paths are relative to the repository root, and every asset is uploaded with
             // the zip content type whatever its extension.
@@ -206,7 +208,7 @@ internal class Build : NukeBuild
     /// The repository owner is the product header GitHub requires on API calls, with an empty
     /// string when the owner is null. The token supplies authentication.
     /// </summary>
-    private GitHubClient GetGHClient(GitHubActions gitHubAction) => new(new ProductHeaderValue(gitHubAction.GitHubRepositoryOwner ?? ""))
+    private GitHubClient GetGHClient(GitHubActions gitHubAction) => new(new ProductHeaderValue(gitHubAction.RepositoryOwner ?? ""))
     {
         Credentials = new Credentials(GitHubToken)
     };
@@ -258,7 +260,7 @@ internal class Build : NukeBuild
 
             if (releaseType == ReleaseType.None)
             {
-                Logger.Success("no release required");
+                Log.Information("no release required");
                 return;
             }
 
@@ -297,7 +299,7 @@ internal class Build : NukeBuild
             Logger.Info($"next release Number:{nextRelease} - Release Type: {releaseType}");
 
             resultBagRepository.AddOrReplaceResult("SetNextReleaseNumber", nextRelease.ToString());
-            Logger.Success($"saved next release number ({nextRelease}) in {ResultBagFilePath}");
+            Log.Information($"saved next release number ({nextRelease}) in {ResultBagFilePath}");
         });
 
     /// <summary>
@@ -346,7 +348,7 @@ internal class Build : NukeBuild
 
             ServiceProvider serviceProvider = SetupServices();
 
-            NotNull(this.ReleaseSettings.GitPushReleaseFilesSettings, null);
+            this.ReleaseSettings.GitPushReleaseFilesSettings.NotNull(null);
             var resultBagRepository = serviceProvider.GetRequiredService<IResultBagRepository>();
 
             string nextVersion = GetNextVersion(resultBagRepository);
@@ -408,6 +410,7 @@ internal class Build : NukeBuild
             .AddTransient<IReleaseNumberParser, ReleaseNumberParser>()
             .AddTransient<IResultBagRepository, ResultBagRepository>(s => new ResultBagRepository(ResultBagFilePath))
             .AddTransient<IReleaseTypeMapper, ReleaseTypeMapper>()
+            .AddTransient<IReleaseNotesBuilder, ReleaseNotesBuilder>()
             .AddTransient<INextReleaseNumberHelper, NextReleaseNumberHelper>();
 
         // Changelog services are only registered when changelog settings exist, so resolving
@@ -473,7 +476,7 @@ internal class Build : NukeBuild
                 {
                     streamWriter.Write(fileFinalContent);
                     streamWriter.Close();
-                    Logger.Success("updated version " + versionToSet + " in the csproj file " + projectPath);
+                    Log.Information("updated version " + versionToSet + " in the csproj file " + projectPath);
                     EnqueueFileToBePushed(resultBagRepository, projectPath);
                 }
             }
@@ -502,7 +505,7 @@ internal class Build : NukeBuild
 
             SetVersion(nextVersion, currentVersionFilePath);
 
-            Logger.Success($"updated current version ({nextVersion}) in " + currentVersionFilePath);
+            Log.Information($"updated current version ({nextVersion}) in " + currentVersionFilePath);
 
             EnqueueFileToBePushed(resultBagRepository, currentVersionFilePath);
         });

@@ -1,0 +1,6 @@
+namespace dorrenex.nuke.releasecreator.Models;
+
+public record ReleaseNumber(int Major, int Minor, int Patch)
+{
+    public override string ToString() => $"{Major}.{Minor}.{Patch}";
+}

@@ -1,0 +1,6 @@
+namespace dorrenex.changelog;
+
+public class ChangelogSettings
+{
+    public string ChangelogPath { get; set; }
+}
