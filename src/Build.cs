@@ -206,9 +206,10 @@ internal class Build : NukeBuild
 
     /// <summary>
     /// The repository owner is the product header GitHub requires on API calls, with an empty
-    /// string when the owner is null. The token supplies authentication.
+    /// string when the owner is null. The token supplies authentication, and the server that GitHub
+    /// Actions names (GITHUB_SERVER_URL) is the base address.
     /// </summary>
-    private GitHubClient GetGHClient(GitHubActions gitHubAction) => new(new ProductHeaderValue(gitHubAction.RepositoryOwner ?? ""))
+    private GitHubClient GetGHClient(GitHubActions gitHubAction) => new(new ProductHeaderValue(gitHubAction.RepositoryOwner ?? ""), new Uri(gitHubAction.ServerUrl))
     {
         Credentials = new Credentials(GitHubToken)
     };
@@ -355,8 +356,8 @@ internal class Build : NukeBuild
 
             // The identity is set globally on the runner so the release commit below has an
             // author.
-            Git($"config --global user.email \"{ReleaseSettings.GitPushReleaseFilesSettings.Email}\"");
-            Git($"config --global user.name \"{ReleaseSettings.GitPushReleaseFilesSettings.Name}\"");
+            Git($"config --global user.email \"{ReleaseSettings.GitPushReleaseFilesSettings.Email:nq}\"");
+            Git($"config --global user.name \"{ReleaseSettings.GitPushReleaseFilesSettings.Name:nq}\"");
 
             // Reads the queue the update targets filled through the result bag file; if no update
             // target ran in this build, the queue is empty and NotEmpty stops the target before
