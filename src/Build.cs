@@ -101,10 +101,14 @@ internal class Build : NukeBuild
             Logger.Info($"{JsonSerializer.Serialize(GitRepository, SerializerContants.SERIALIZER_OPTIONS)}");
 
             Log.Information("GitHubAction");
-            Logger.Info($"{JsonSerializer.Serialize(GitHubActions, SerializerContants.SERIALIZER_OPTIONS)}");
+            // The API token is left out of the printed details.
+            var gitHubActionsInfo = JsonSerializer.SerializeToNode(GitHubActions, SerializerContants.SERIALIZER_OPTIONS);
+            gitHubActionsInfo?.AsObject().Remove(nameof(GitHubActions.Token));
+            Logger.Info($"{gitHubActionsInfo?.ToJsonString(SerializerContants.SERIALIZER_OPTIONS) ?? "null"}");
 
             Log.Information("Environment Variables:");
-            EnvironmentInfo.Variables.ToList().ForEach(x => Logger.Info($"{x.Key} : {x.Value}"));
+            // Names only: the values may hold secrets.
+            EnvironmentInfo.Variables.ToList().ForEach(x => Logger.Info($"{x.Key}"));
         });
 
     Target ListCommits => _ => _
@@ -193,10 +197,11 @@ internal class Build : NukeBuild
         foreach (string path in assets)
         {
             var fileName = System.IO.Path.GetFileName(path);
+            using var rawData = File.OpenRead(RootDirectory / path);
             var releaseAssetUpload = new ReleaseAssetUpload()
             {
                 FileName = fileName,
-                RawData = File.OpenRead(RootDirectory / path),
+                RawData = rawData,
                 ContentType = "application/zip"
             };
             await releaseOperatorClient.UploadAsset(releaseCreated, releaseAssetUpload);
@@ -453,8 +458,7 @@ internal class Build : NukeBuild
                 // everything up to the last </Version> on the same line are replaced together.
                 var versionRegexPattern = @"<Version>(.*)<\/Version>";
 
-                // The check ignores case but the replacement below does not, so a tag cased
-                // differently passes the check and is left unchanged.
+                // The check and the replacement below both ignore case.
                 Assert(Regex.IsMatch(fileContent, versionRegexPattern, RegexOptions.IgnoreCase), "Please define <Version>[CURRENT_VERSION]</Version> in the csproj " + projectPath);
 
                 var versionToSet = string.Empty;
@@ -471,7 +475,7 @@ internal class Build : NukeBuild
                     versionToSet = $"<Version>{nextVersion}-{preReleaseVersionSuffix}</Version>";
                 }
 
-                string fileFinalContent = Regex.Replace(fileContent, versionRegexPattern, versionToSet);
+                string fileFinalContent = Regex.Replace(fileContent, versionRegexPattern, versionToSet, RegexOptions.IgnoreCase);
 
                 using (StreamWriter streamWriter = new StreamWriter(projectPath))
                 {

@@ -97,16 +97,17 @@ public class JobTests
     }
 
     [Fact]
-    public void PrintPipelineInfoPrintsTheRepositoryAndTheEnvironment()
+    public void PrintPipelineInfoPrintsTheRepositoryAndTheEnvironmentWithoutValues()
     {
         using var repository = new ScratchRepository();
 
-        var (exitCode, output) = repository.Run("--target PrintPipelineInfo", new() { ["RELEASE_TEST_VARIABLE"] = "seen" });
+        var (exitCode, output) = repository.Run("--target PrintPipelineInfo", new() { ["RELEASE_TEST_TOKEN"] = "token-value" });
 
         Assert.Equal(0, exitCode);
         Assert.Matches(@"\[INF\] GitRepo\s", output);
         Assert.Matches(@"\[INF\] GitHubAction\s+\S+ \[INF\] null", output);
-        Assert.Contains("RELEASE_TEST_VARIABLE : seen", output);
+        Assert.Matches(@"\[INF\] RELEASE_TEST_TOKEN\s", output);
+        Assert.DoesNotContain("token-value", output);
     }
 
     [Fact]
