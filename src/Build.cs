@@ -70,7 +70,6 @@ internal class Build : NukeBuild
 
             ServiceProvider serviceProvider = this.SetupServices();
 
-            var releaseNotesBuilder = serviceProvider.GetRequiredService<IReleaseNotesBuilder>();
             var resultBagRepository = serviceProvider.GetRequiredService<IResultBagRepository>();
 
             string nextVersion = GetNextVersion(resultBagRepository);
